@@ -2,7 +2,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using MelviNex.Data;
 using Microsoft.Maui.Hosting;
+#if ANDROID
 using MelviNex.Platforms.Android;
+#endif
 using MelviNex.Services;
 
 namespace MelviNex;
@@ -93,7 +95,9 @@ public static class MauiProgram
 
         // Handler mappings must be set before Build, while the handlers are still being
         // configured.
+#if ANDROID
         WebViewSetup.ConfigureHandler();
+#endif
 
         var app = builder.Build();
 

@@ -19,7 +19,7 @@ namespace MelviNex.Services
         private readonly LocalDbContext _db;
         private readonly HttpClient _http;
 
-        private const string BaseUrl = "https://bible.example";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("MELVINEX_API_URL") ?? "https://bible.example";
 
         public BibleSyncService(LocalDbContext db, HttpClient http)
         {
@@ -168,7 +168,7 @@ namespace MelviNex.Services
             book.Abbreviation = dto.Abbreviation;
             // Raw integers are cast without range checks, so an unknown server value is stored as
             // an undefined enum member.
-            book.Testament = (Testament)dto.Testament;
+            book.Testament = (BibleTestament)dto.Testament;
             book.Category = (BookCategory)dto.Category;
             book.OrderIndex = dto.OrderIndex;
             book.Color = dto.Color;

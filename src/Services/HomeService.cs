@@ -7,7 +7,7 @@ namespace MelviNex.Services;
 public class HomeService : IHomeService
 {
     private readonly HttpClient _http;
-    private const string BaseUrl = "https://api.community-app.example";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("MELVINEX_API_URL") ?? "https://api.community-app.example";
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true };
 
     public HomeService(HttpClient http)

@@ -8,7 +8,7 @@ public class ProfileService : IProfileService
 {
     private readonly HttpClient _http;
     private readonly IAuthService _auth;
-    private const string BaseUrl = "https://api.community-app.example";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("MELVINEX_API_URL") ?? "https://api.community-app.example";
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true };
 
     public ProfileService(HttpClient http, IAuthService auth)

@@ -2,6 +2,8 @@ using MelviNex.Services;
 
 namespace MelviNex.Views.Home;
 
+using Shell = Microsoft.Maui.Controls.Shell;
+
 public partial class HomePage : ContentPage
 {
     private readonly IHomeService _home;

@@ -3,6 +3,8 @@ using MelviNex.Services;
 
 namespace MelviNex.Views.Themes;
 
+using Shell = Microsoft.Maui.Controls.Shell;
+
 public partial class ThemesPage : ContentPage
 {
     private readonly IThemesService _themes;

@@ -1,0 +1,6 @@
+namespace MelviNex.Models;
+
+public class OnboardingSlide
+{
+    public string ImageSource { get; set; } = string.Empty;
+}

@@ -1,0 +1,8 @@
+using MelviNex.Models.Home;
+
+namespace MelviNex.Services;
+
+public interface IHomeService
+{
+    Task<HomeData?> GetHomeDataAsync();
+}
