@@ -25,15 +25,21 @@ public class NotificationService : INotificationService
     }
 
     /// <summary>
-    /// Completes at once and schedules nothing.
+    /// On Android, shows the notification every day at hour:minute; elsewhere schedules nothing.
     /// </summary>
     public Task ScheduleDailyReminderAsync(int hour, int minute, string title, string message)
     {
+#if ANDROID
+        MelviNex.Platforms.Android.ReminderReceiver.Schedule(hour, minute, title, message);
+#endif
         return Task.CompletedTask;
     }
 
     public Task CancelAllAsync()
     {
+#if ANDROID
+        MelviNex.Platforms.Android.ReminderReceiver.Cancel();
+#endif
         return Task.CompletedTask;
     }
 }

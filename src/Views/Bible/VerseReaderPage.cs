@@ -210,6 +210,11 @@ public partial class VerseReaderPage : ContentPage
             Command = new Command(async () => await EditNoteAsync())
         });
 
+        addNoteIcon.GestureRecognizers.Add(new TapGestureRecognizer
+        {
+            Command = new Command(async () => await EditNoteAsync())
+        });
+
         deleteNoteIcon.GestureRecognizers.Add(new TapGestureRecognizer
         {
             Command = new Command(async () =>

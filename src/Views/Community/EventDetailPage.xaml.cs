@@ -17,7 +17,7 @@ public partial class EventDetailPage : ContentPage
 
     /// <summary>
     /// Runs on every return to the page, so header and posts are rebuilt each time; the button
-    /// state comes from the EventDto passed in, not from a join made on this page.
+    /// state comes from the EventDto passed in, which a join made on this page updates.
     /// </summary>
     protected override async void OnAppearing()
     {
@@ -52,8 +52,10 @@ public partial class EventDetailPage : ContentPage
         var ok = await _community.JoinEventAsync(_event.Id);
         if (ok)
         {
-            // Only the button is updated after joining; the participant count in EventMeta keeps
-            // its original value.
+            // Joining twice keeps one participation, so the count grows only on the first join.
+            if (!_event.IsParticipant) _event.ParticipantCount++;
+            _event.IsParticipant = true;
+            EventMeta.Text = $"{_event.TypeLabel} · {_event.ParticipantCount} participant(s)";
             JoinButton.Text = "✓ Je participe";
             JoinButton.BackgroundColor = Color.FromArgb("#888888");
         }

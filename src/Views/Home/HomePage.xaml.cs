@@ -1,4 +1,5 @@
 using MelviNex.Services;
+using MelviNex.Views.Bible;
 
 namespace MelviNex.Views.Home;
 
@@ -118,12 +119,19 @@ public partial class HomePage : ContentPage
 
     private async void OnThemesTapped(object sender, TappedEventArgs e)
     {
-        await Shell.Current.GoToAsync("//CommunityPage");
+        await Shell.Current.GoToAsync("ThemesPage");
     }
 
     private async void OnChatTapped(object sender, TappedEventArgs e)
     {
         await Shell.Current.GoToAsync("//ChatPage");
+    }
+
+    private async void OnShareVerseTapped(object sender, TappedEventArgs e)
+    {
+        // The labels carry the verse and its reference in their « » and — decorations.
+        await Navigation.PushModalAsync(new VerseShareModal(
+            VerseText.Text.Trim('«', '»', ' '), VerseReference.Text.TrimStart('—', ' '), Color.FromArgb("#3D0066")));
     }
 
     // ── Helpers ────────────────────────────────────────────────────────────
