@@ -28,9 +28,9 @@ public class ServiceRuleTests
         Assert.Equal(BibleSyncService.SyncError.NotFound, await Download(HttpStatusCode.NotFound, ""));
         Assert.Equal(BibleSyncService.SyncError.NetworkError, await Download(HttpStatusCode.OK, "[]"));
         Assert.Equal(BibleSyncService.SyncError.NetworkError, await Download(HttpStatusCode.InternalServerError, ""));
-        Assert.Equal(BibleSyncService.SyncError.None, await Download(HttpStatusCode.OK, "[{\"id\":901,\"number\":1}]"));
-        Assert.Equal(9, db.Chapters.Single(c => c.Id == 901).BookId);
-        Assert.Equal(1, db.Chapters.Count(c => c.BookId == 9));
+        Assert.Equal(BibleSyncService.SyncError.None, await Download(HttpStatusCode.OK, "[{\"id\":901,\"number\":1},{\"id\":902,\"number\":2}]"));
+        Assert.Equal(9, db.Chapters.Single(c => c.Id == 902).BookId);
+        Assert.Equal(2, db.Chapters.Count(c => c.BookId == 9));
     }
 
     [Fact]

@@ -8,7 +8,7 @@ public partial class ChatConversationPage : ContentPage
     private readonly ICommunityService _community;
     private readonly ChatSessionVm     _session;
     private CancellationTokenSource?   _pollCts;
-    private int _lastMessageCount;   // pour détecter de nouveaux messages
+    private int _lastMessageCount = -1;   // pour détecter de nouveaux messages ; -1 : rien d'affiché encore
 
     public ChatConversationPage(ICommunityService community, ChatSessionVm session)
     {
