@@ -27,6 +27,8 @@ sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherProvider
     readonly Thread _thread;
     public long LastWork = Stopwatch.GetTimestamp();
     public static int HttpInFlight;
+    // A response's body is read and handed to the UI after its headers came: a second's grace.
+    static long _lastHttp;
 
     public UiThread()
     {
@@ -39,6 +41,7 @@ sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherProvider
                 {
                     if (e.Key == "System.Net.Http.Request") Interlocked.Increment(ref HttpInFlight);
                     else if (e.Key == "System.Net.Http.Response") Interlocked.Decrement(ref HttpInFlight);
+                    _lastHttp = Stopwatch.GetTimestamp();
                 }));
         }));
     }
@@ -46,7 +49,8 @@ sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherProvider
     public bool Idle(int quietMs)
     {
         lock (_queue)
-            return _queue.Count == 0 && HttpInFlight <= 0 && Stopwatch.GetElapsedTime(LastWork).TotalMilliseconds >= quietMs;
+            return _queue.Count == 0 && HttpInFlight <= 0 && Stopwatch.GetElapsedTime(LastWork).TotalMilliseconds >= quietMs
+                && Stopwatch.GetElapsedTime(_lastHttp).TotalMilliseconds >= 1000;
     }
 
     void Loop()

@@ -104,7 +104,8 @@ public static class Program
             Thread.Sleep(25);
             if (clock.Elapsed.TotalSeconds >= atLeast && _ui.Idle(300) && !_ui.Invoke(ShowVisible)) break;
         }
-        Out(_ui.Invoke(Print));
+        // An empty line ends each screen, so a program typing the commands knows when to read.
+        Out(_ui.Invoke(Print) + "\n");
     }
 
     static Shell? Shell => _window.Page as Shell;

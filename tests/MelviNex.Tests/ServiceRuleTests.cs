@@ -1,4 +1,5 @@
 using System.Net;
+using MelviNex.Phone;
 using MelviNex.Services;
 
 namespace MelviNex.Tests;
@@ -64,5 +65,29 @@ public class ServiceRuleTests
         Assert.All(prayers.Items, t => Assert.Equal("Prière", t.TypeLabel));
         Assert.Equal(prayers.Items.Count, prayers.Total);
         Assert.Null(await themes.GetThemeAsync(9999));
+    }
+
+    [Fact]
+    public async Task A_refused_login_keeps_no_user_and_logout_clears_the_stored_session()
+    {
+        await Api.StartAsync();
+        SystemUi.Install(new Prefs(Path.Combine(Directory.CreateTempSubdirectory().FullName, "preferences.json")),
+            typeof(Preferences), "SetDefault");
+        var auth = new AuthService(new HttpClient());
+
+        Assert.True(await auth.RegisterAsync("Luc", "luc@example.org", "secret"));
+        await auth.LogoutAsync();
+        Assert.False(await auth.LoginAsync("luc@example.org", "faux"));
+        Assert.Null(auth.CurrentUser);
+        Assert.Null(await auth.GetAccessTokenAsync());
+
+        Assert.True(await auth.LoginAsync("luc@example.org", "secret"));
+        var restarted = new AuthService(new HttpClient());
+        Assert.Equal("Luc", restarted.CurrentUser?.DisplayName);
+        Assert.NotNull(await restarted.GetAccessTokenAsync());
+
+        await restarted.LogoutAsync();
+        Assert.Null(new AuthService(new HttpClient()).CurrentUser);
+        Assert.Null(await restarted.GetAccessTokenAsync());
     }
 }

@@ -406,10 +406,9 @@ public partial class VerseReaderPage : ContentPage
 
     private async void OnBibleBreadcrumb(object? sender, TappedEventArgs e)
     {
-        // Two pops return past the book page to the testament page; this assumes the page stack is
-        // testament, books, then this reader.
-        await Navigation.PopAsync(); // retour books
-        await Navigation.PopAsync(); // retour testament
+        // Back past the book's chapters to the Bible's root, the list of books. Once popped, this page
+        // has no navigation left, so a second PopAsync here would do nothing.
+        await Navigation.PopToRootAsync();
     }
 
     private async void OnBookBreadcrumb(object? sender, TappedEventArgs e)
