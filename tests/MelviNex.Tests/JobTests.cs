@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using MelviNex.Api;
@@ -66,6 +68,12 @@ public class JobTests
         using var offline = new Phone(data, "http://127.0.0.1:9");
         Assert.Contains("— Deutéronome 6,4", offline.Screen);
         Assert.Contains("Temps Ordinaire", offline.Screen);
+
+        // This API takes connections and never answers: the verse of the day is still loading.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var slow = new Phone(data, $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}");
+        Assert.StartsWith("> tap ⤴\n== HomePage", slow.Do("tap ⤴"));
     }
 
     [Fact]
@@ -86,6 +94,7 @@ public class JobTests
         Assert.Contains("!! PROMPT Note — verset 1", phone.Do("tap ☰ #3"));
         Assert.Contains("Ma note", phone.Do("answer Ma note"));
         Assert.Contains("1 Du temps des juges", phone.Do("tap Lecture"));
+        Assert.Contains("pays de Moab. 2 Le nom de cet homme", phone.Screen);
         Assert.Contains("Ruth — Chapitre 2", phone.Do("tap Suivant"));
         Assert.Contains("[☰ Lecture]", phone.Do("tap Versets"));
 

@@ -74,6 +74,7 @@ public class MemberJobTests
         var conversation = phone.Do("tap Chat", "type Ton prénom: Jean", "tap Commencer la conversation");
         Assert.Contains("Envoyez votre premier message.", conversation);
         Assert.Contains("Bonjour, je voudrais parler.", phone.Do("type Votre message: Bonjour, je voudrais parler.", "tap ➤"));
+        Assert.DoesNotContain("Envoyez votre premier message.", phone.Screen);
 
         var session = (string)JsonNode.Parse(File.ReadAllText(Path.Combine(phone.Data, "preferences.json")))!["chat_session_id"]!;
         using var http = new HttpClient();

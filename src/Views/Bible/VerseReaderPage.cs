@@ -353,24 +353,23 @@ public partial class VerseReaderPage : ContentPage
         CompactChapterTitle.Text = $"Chapitre {_chapter?.Number}";
 
         var fmt = new FormattedString();
-        // The leading space goes before every verse but the first, so numbers and text read as one
+        // A space goes before every verse number but the first, so numbers and text read as one
         // continuous paragraph: "1 text 2 text".
         bool first = true;
         foreach (var vm in _verseVMs)
         {
             fmt.Spans.Add(new Span
             {
-                Text = vm.Number.ToString(),
+                Text = first ? vm.Number.ToString() : " " + vm.Number,
                 FontSize = 9,
                 FontAttributes = FontAttributes.Bold,
                 TextColor = _bookColor,
                 LineHeight = 1.35
             });
             fmt.Spans.Add(new Span { Text = " " });
-            string txt = first ? vm.Text : " " + vm.Text;
             fmt.Spans.Add(new Span
             {
-                Text = txt,
+                Text = vm.Text,
                 FontSize = 16,
                 TextColor = Color.FromArgb("#1A1A1A"),
                 LineHeight = 1.35

@@ -190,6 +190,8 @@ public partial class ChatConversationPage : ContentPage
             Content    = text,
             TimeRaw    = DateTime.Now.ToString("HH:mm"),
         };
+        // The first message replaces the empty-conversation hint.
+        if (_lastMessageCount == 0) MessagesStack.Children.Clear();
         MessagesStack.Children.Add(BuildBubble(optimistic));
         // The optimistic bubble is counted, so a poll that returns the stored message yields the
         // same count and leaves the stack untouched.

@@ -129,7 +129,9 @@ public partial class HomePage : ContentPage
 
     private async void OnShareVerseTapped(object sender, TappedEventArgs e)
     {
-        // The labels carry the verse and its reference in their « » and — decorations.
+        // The labels carry the verse and its reference in their « » and — decorations; until a
+        // verse is shown, there is nothing to share.
+        if (VerseReference.Text is null) return;
         await Navigation.PushModalAsync(new VerseShareModal(
             VerseText.Text.Trim('«', '»', ' '), VerseReference.Text.TrimStart('—', ' '), Color.FromArgb("#3D0066")));
     }
