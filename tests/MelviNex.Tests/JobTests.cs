@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.EntityFrameworkCore;
 using MelviNex.Api;
 using MelviNex.Data;
@@ -89,8 +90,11 @@ public class JobTests
         var reader = phone.Do("tap 1");
         Assert.Contains("Ruth — Chapitre 1", reader);
         Assert.Contains("Où tu iras j'irai", reader);
+        // A guest cannot annotate: the menu's ☰ is the only one on the page.
+        Assert.Single(reader.Split('\n'), "[☰]");
 
-        Assert.Contains("[★]", phone.Do("tap ☆"));
+        MemberJobTests.Register(phone, "Marie", "marie@example.org");
+        Assert.Contains("[★]", phone.Do("tap Bible", "tap Ruth", "tap 1", "tap ☆"));
         Assert.Contains("!! PROMPT Note — verset 1", phone.Do("tap ☰ #3"));
         Assert.Contains("Ma note", phone.Do("answer Ma note"));
         Assert.Contains("1 Du temps des juges", phone.Do("tap Lecture"));
@@ -98,10 +102,18 @@ public class JobTests
         Assert.Contains("Ruth — Chapitre 2", phone.Do("tap Suivant"));
         Assert.Contains("[☰ Lecture]", phone.Do("tap Versets"));
 
-        Assert.Contains("— Ruth 2,1", phone.Do("tap ⤴"));
+        var palette = phone.Do("tap ⤴");
+        Assert.Contains("— Ruth 2,1", palette);
         Assert.Contains("!! ALERT Succès - Image sauvegardée!", phone.Do("tap #1A237E", "tap Télécharger"));
         using (var card = SKBitmap.Decode(Path.Combine(phone.Data, "appdata", "verse_share.png")))
             Assert.Equal(SKColor.Parse("#1A237E"), card.GetPixel(card.Width - 2, card.Height - 2));
+        // The white text stands out on the palette's last colour too.
+        phone.Do("answer OK", $"tap {Regex.Matches(palette, @"\[(#\w{6})\]")[^1].Groups[1].Value}", "tap Télécharger");
+        using (var card = SKBitmap.Decode(Path.Combine(phone.Data, "appdata", "verse_share.png")))
+        {
+            var background = card.GetPixel(card.Width - 2, card.Height - 2);
+            Assert.Contains(card.Pixels, p => p.Red + p.Green + p.Blue - background.Red - background.Green - background.Blue > 300);
+        }
         Assert.Contains(">> share: Ruth 2,1 ", phone.Do("answer OK", "tap Partager"));
 
         Assert.StartsWith("> tap Ruth\n== ChaptersPage", phone.Do("back", "tap Ruth"));
@@ -116,6 +128,7 @@ public class JobTests
     public void Favourites_and_notes_pages_list_edit_and_delete_what_the_reader_kept()
     {
         using var phone = Phone.Started();
+        MemberJobTests.Register(phone, "Marie", "marie@example.org");
         phone.Do("tap Bible", "tap Ruth", "tap 1", "tap ☆ #2", "tap ☰ #3", "answer Première", "tap ☰ #4", "answer Seconde");
 
         var favorites = phone.Do("tap ☰", "tap Mes favoris");

@@ -10,7 +10,7 @@ namespace MelviNex.Tests;
 /// </summary>
 public class MemberJobTests
 {
-    private static void Register(Phone phone, string name, string email) => phone.Do("tap Connexion", "tap Créer un compte",
+    internal static void Register(Phone phone, string name, string email) => phone.Do("tap Connexion", "tap Créer un compte",
         $"type Nom affiché: {name}", $"type Adresse e-mail: {email}", "type Mot de passe: secret", "tap Créer mon compte");
 
     [Fact]

@@ -158,11 +158,13 @@ public partial class VerseReaderPage : ContentPage
         var deleteNoteIcon = new Label { Text = "🗑", FontSize = 16, VerticalOptions = LayoutOptions.Center };
 
         // Actions de la note ✏️ + 🗑
-        var noteActions = new HorizontalStackLayout { Spacing = 8, Children = { noteIcon, deleteNoteIcon } };
+        var noteActions = new HorizontalStackLayout { Spacing = 8, IsVisible = canAnnotate, Children = { noteIcon, deleteNoteIcon } };
 
-        // Text and its edit/delete actions share one row; the border around them is hidden
-        // whenever the verse has no note.
-        var noteHeaderRow = new HorizontalStackLayout { Spacing = 8, Children = { noteText, noteActions } };
+        // Text and its edit/delete actions share one row, the text wrapping in the width the
+        // actions leave; the border around them is hidden whenever the verse has no note.
+        var noteHeaderRow = new Grid { ColumnSpacing = 8, ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) } };
+        noteHeaderRow.Add(noteText, 0);
+        noteHeaderRow.Add(noteActions, 1);
 
         var noteBorder = new Border
         {
@@ -179,8 +181,8 @@ public partial class VerseReaderPage : ContentPage
         // Icônes de la barre d'actions
         var favIcon = ActionIcon("☆", true);
         // Tied to the same editor as the pencil icon inside the note, so both add, edit or clear
-        // the note.
-        var editNoteIcon = ActionIcon("☰", true);
+        // the note; like them, shown only to users who can annotate.
+        var editNoteIcon = ActionIcon("☰", canAnnotate);
         var shareIcon = ActionIcon("⤴", true);
 
         // Ajouter note (seulement si l'utilisateur peut annoter)

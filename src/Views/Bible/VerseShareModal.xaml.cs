@@ -13,8 +13,8 @@ public partial class VerseShareModal : ContentPage
     private readonly string _verseText;
     private readonly string _reference;
     /// <summary>
-    /// The text on the card is white or translucent white, which sets it against the chosen
-    /// background; the last two entries are near-white.
+    /// The text on the card is white or translucent white, so every background here is dark enough
+    /// to carry it.
     /// </summary>
     private static readonly Color[] PaletteColors = {
         Color.FromArgb("#3D0066"),
@@ -23,8 +23,8 @@ public partial class VerseShareModal : ContentPage
         Color.FromArgb("#6D1616"),
         Color.FromArgb("#1A237E"),
         Color.FromArgb("#33691E"),
-        Color.FromArgb("#F5F5F5"),
-        Color.FromArgb("#E8E4F0")
+        Color.FromArgb("#424242"),
+        Color.FromArgb("#4527A0")
     };
     private Color _currentColor;
     private Border _shareCardView;

@@ -9,6 +9,7 @@ public partial class ChatConversationPage : ContentPage
     private readonly ChatSessionVm     _session;
     private CancellationTokenSource?   _pollCts;
     private int _lastMessageCount = -1;   // pour détecter de nouveaux messages ; -1 : rien d'affiché encore
+    private bool _isShown;
 
     public ChatConversationPage(ICommunityService community, ChatSessionVm session)
     {
@@ -21,15 +22,17 @@ public partial class ChatConversationPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        _isShown = true;
         // The first load completes and scrolls down before polling starts, so a poll never runs
-        // ahead of the initial render.
+        // ahead of the initial render; a page left meanwhile, or already polling, starts no loop.
         await RefreshAsync(scrollToBottom: true);
-        StartPolling();
+        if (_isShown && _pollCts is null) StartPolling();
     }
 
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
+        _isShown = false;
         StopPolling();
     }
 
