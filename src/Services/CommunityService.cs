@@ -181,8 +181,6 @@ public class CommunityService : ICommunityService
             var url     = $"{BaseUrl}/api/community/chat/{sessionId}/send";
             var payload = new { senderName, content };
             var resp    = await _http.PostAsJsonAsync(url, payload);
-            // The body is read but not used; only the status code decides the result.
-            var body    = await resp.Content.ReadAsStringAsync();
             return resp.IsSuccessStatusCode;
         }
         catch (Exception) { return false; }
