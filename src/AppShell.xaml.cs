@@ -24,9 +24,9 @@ public partial class AppShell : Shell
         var services = IPlatformApplication.Current!.Services;
         // RegisterRouteOnce keeps this constructor re-entrant: logout builds a fresh AppShell, and
         // registering the same route twice would otherwise clash.
-        Routing.RegisterRouteOnce("LoginPage", new FuncRouteFactory(() => new MelviNex.Views.Auth.LoginPage(services.GetRequiredService<IAuthService>())));
-        Routing.RegisterRouteOnce("RegisterPage", new FuncRouteFactory(() => new MelviNex.Views.Auth.RegisterPage(services.GetRequiredService<IAuthService>())));
-        Routing.RegisterRouteOnce("ThemesPage", new FuncRouteFactory(() => new MelviNex.Views.Themes.ThemesPage(services.GetRequiredService<IThemesService>())));
+        Routing.RegisterRouteOnce("LoginPage", new FuncRouteFactory(() => new LoginPage(services.GetRequiredService<IAuthService>())));
+        Routing.RegisterRouteOnce("RegisterPage", new FuncRouteFactory(() => new RegisterPage(services.GetRequiredService<IAuthService>())));
+        Routing.RegisterRouteOnce("ThemesPage", new FuncRouteFactory(() => new ThemesPage(services.GetRequiredService<IThemesService>())));
 
         FlyoutHeader = new FlyoutHeaderView(auth);
         // The code-built flyout replaces the item list; the tab contents keep FlyoutItemIsVisible
@@ -35,10 +35,10 @@ public partial class AppShell : Shell
 
        // These templates are set in code rather than XAML because the pages take constructor
        // arguments; the Bible tab needs none and keeps its XAML template.
-       HomeShell.ContentTemplate     = new DataTemplate(() => new MelviNex.Views.Home.HomePage(services.GetRequiredService<IHomeService>(), services.GetRequiredService<IAuthService>(), services.GetRequiredService<IBibleService>(), services.GetRequiredService<ICommunityService>()));
-        CommunityShell.ContentTemplate = new DataTemplate(() => new MelviNex.Views.Community.CommunityPage(services.GetRequiredService<ICommunityService>(), services.GetRequiredService<IAuthService>()));
-        ChatShell.ContentTemplate      = new DataTemplate(() => new MelviNex.Views.Community.ChatPage(services.GetRequiredService<ICommunityService>(), services.GetRequiredService<IAuthService>()));
-        ProfileShell.ContentTemplate   = new DataTemplate(() => new MelviNex.Views.Profile.ProfilePage(services.GetRequiredService<IAuthService>(), services.GetRequiredService<IProfileService>(), services.GetRequiredService<IBibleService>(), services.GetRequiredService<BibleSyncService>()));
+       HomeShell.ContentTemplate     = new DataTemplate(() => new HomePage(services.GetRequiredService<IHomeService>(), services.GetRequiredService<IAuthService>(), services.GetRequiredService<IBibleService>(), services.GetRequiredService<ICommunityService>()));
+        CommunityShell.ContentTemplate = new DataTemplate(() => new CommunityPage(services.GetRequiredService<ICommunityService>(), services.GetRequiredService<IAuthService>()));
+        ChatShell.ContentTemplate      = new DataTemplate(() => new ChatPage(services.GetRequiredService<ICommunityService>(), services.GetRequiredService<IAuthService>()));
+        ProfileShell.ContentTemplate   = new DataTemplate(() => new ProfilePage(services.GetRequiredService<IAuthService>(), services.GetRequiredService<IProfileService>(), services.GetRequiredService<IBibleService>(), services.GetRequiredService<BibleSyncService>()));
 
     }
 
@@ -60,7 +60,7 @@ public partial class AppShell : Shell
     FlyoutIsPresented = false;
     // Themes, favourites and notes are pushed onto the current tab's stack instead of using a "//"
     // route, so Back returns to the tab they were opened from.
-    await Navigation.PushAsync(new MelviNex.Views.Themes.ThemesPage(services.GetRequiredService<IThemesService>()));
+    await Navigation.PushAsync(new ThemesPage(services.GetRequiredService<IThemesService>()));
 }));
         stack.Children.Add(FlyoutItem("📅", "Évènements",  null,       false, async () => {
             FlyoutIsPresented = false;
@@ -87,11 +87,11 @@ public partial class AppShell : Shell
         }));
         stack.Children.Add(FlyoutItem("♡", "Mes favoris", null, false, async () => {
     FlyoutIsPresented = false;
-    await Navigation.PushAsync(new MelviNex.Views.Bible.FavoritesPage(services.GetRequiredService<IBibleService>()));
+    await Navigation.PushAsync(new FavoritesPage(services.GetRequiredService<IBibleService>()));
 }));
         stack.Children.Add(FlyoutItem("📝", "Mes notes",   null,    false, async () => {
             FlyoutIsPresented = false;
-            await Navigation.PushAsync(new MelviNex.Views.Bible.NotesPage(services.GetRequiredService<IBibleService>()));
+            await Navigation.PushAsync(new NotesPage(services.GetRequiredService<IBibleService>()));
         }));
 
         return new ScrollView { Content = stack };

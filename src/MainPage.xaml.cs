@@ -15,7 +15,7 @@ public partial class MainPage : ContentPage
         InitializeComponent();
         // Every stored preference is wiped each time this page is built, the first-launch flag
         // included.
-        Microsoft.Maui.Storage.Preferences.Default.Clear();
+        Preferences.Default.Clear();
     }
 
     protected override async void OnAppearing()

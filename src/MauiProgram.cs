@@ -22,40 +22,40 @@ public static class MauiProgram
                 fonts.AddFont("KASTROO.ttf", "Kastroo");
             });
 
-        builder.Services.AddHttpClient<MelviNex.Services.AuthService>(c =>
+        builder.Services.AddHttpClient<AuthService>(c =>
         {
             c.DefaultRequestHeaders.UserAgent.ParseAdd(
                 "Mozilla/5.0 (Linux; Android 10) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/124.0 Mobile Safari/537.36");
         });
         // The singleton resolves the typed AuthService client once at startup, so that one
         // instance and its HttpClient are kept for the app's whole lifetime.
-        builder.Services.AddSingleton<IAuthService>(sp => sp.GetRequiredService<MelviNex.Services.AuthService>());
+        builder.Services.AddSingleton<IAuthService>(sp => sp.GetRequiredService<AuthService>());
 
         // Profil du membre connecté
-        builder.Services.AddHttpClient<MelviNex.Services.ProfileService>(c =>
+        builder.Services.AddHttpClient<ProfileService>(c =>
         {
             c.DefaultRequestHeaders.UserAgent.ParseAdd(
                 "Mozilla/5.0 (Linux; Android 10) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/124.0 Mobile Safari/537.36");
         });
         // Scoped, so each scope gets a fresh typed ProfileService with a client from the factory;
         // resolved from the root provider, it behaves as one instance.
-        builder.Services.AddScoped<IProfileService>(sp => sp.GetRequiredService<MelviNex.Services.ProfileService>());
+        builder.Services.AddScoped<IProfileService>(sp => sp.GetRequiredService<ProfileService>());
 
         // Données dynamiques de l'Accueil (ne pas mettre en cache — toujours à jour)
-        builder.Services.AddHttpClient<MelviNex.Services.HomeService>(c =>
+        builder.Services.AddHttpClient<HomeService>(c =>
         {
             c.DefaultRequestHeaders.UserAgent.ParseAdd(
                 "Mozilla/5.0 (Linux; Android 10) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/124.0 Mobile Safari/537.36");
         });
-        builder.Services.AddScoped<IHomeService>(sp => sp.GetRequiredService<MelviNex.Services.HomeService>());
+        builder.Services.AddScoped<IHomeService>(sp => sp.GetRequiredService<HomeService>());
 
         // Données dynamiques de la page Communauté (ne pas mettre en cache — toujours à jour)
-        builder.Services.AddHttpClient<MelviNex.Services.CommunityService>(c =>
+        builder.Services.AddHttpClient<CommunityService>(c =>
         {
             c.DefaultRequestHeaders.UserAgent.ParseAdd(
                 "Mozilla/5.0 (Linux; Android 10) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/124.0 Mobile Safari/537.36");
         });
-        builder.Services.AddScoped<ICommunityService>(sp => sp.GetRequiredService<MelviNex.Services.CommunityService>());
+        builder.Services.AddScoped<ICommunityService>(sp => sp.GetRequiredService<CommunityService>());
 
         var dbPath = Path.Combine(FileSystem.AppDataDirectory, "beldavia.db");
         // Both the context and its options are scoped; the migration below needs its own scope to
@@ -83,12 +83,12 @@ public static class MauiProgram
             sp.GetRequiredService<IHttpClientFactory>().CreateClient("bible")));
 
         // Service des thèmes de réflexion — chargement dynamique depuis l'API
-        builder.Services.AddHttpClient<MelviNex.Services.ThemesService>(c =>
+        builder.Services.AddHttpClient<ThemesService>(c =>
         {
             c.DefaultRequestHeaders.UserAgent.ParseAdd(
                 "Mozilla/5.0 (Linux; Android 10) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/124.0 Mobile Safari/537.36");
         });
-        builder.Services.AddScoped<IThemesService>(sp => sp.GetRequiredService<MelviNex.Services.ThemesService>());
+        builder.Services.AddScoped<IThemesService>(sp => sp.GetRequiredService<ThemesService>());
 
         // Service de notifications locales et FCM push
         builder.Services.AddSingleton<INotificationService, NotificationService>();

@@ -50,10 +50,10 @@ public partial class OnboardingPage : ContentPage
         {
             // A null service is tolerated below, so onboarding still finishes if notifications are
             // not registered.
-            var services = Microsoft.Maui.IPlatformApplication.Current!.Services;
+            var services = IPlatformApplication.Current!.Services;
 
             // Demander la permission de notifications Android
-            var notificationService = services.GetService<MelviNex.Services.INotificationService>();
+            var notificationService = services.GetService<INotificationService>();
             if (notificationService != null)
             {
                 var granted = await notificationService.RequestPermissionAsync();
@@ -83,7 +83,7 @@ public partial class OnboardingPage : ContentPage
             Preferences.Default.Set("IsFirstLaunch", false);
             // Same ending as the normal path: any failure in permission or scheduling still clears
             // the first-launch flag and opens the shell.
-            var authService = Microsoft.Maui.IPlatformApplication.Current!.Services.GetRequiredService<IAuthService>();
+            var authService = IPlatformApplication.Current!.Services.GetRequiredService<IAuthService>();
             Application.Current!.MainPage = new AppShell(authService);
         }
     }

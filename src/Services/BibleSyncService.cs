@@ -57,7 +57,7 @@ namespace MelviNex.Services
                 // All books are written in one save; the sync date is stored only after it
                 // succeeds, so it marks the last complete sync.
                 await _db.SaveChangesAsync();
-                Microsoft.Maui.Storage.Preferences.Default.Set("BibleSyncDate", DateTime.UtcNow.ToString("O"));
+                Preferences.Default.Set("BibleSyncDate", DateTime.UtcNow.ToString("O"));
                 return true;
             }
             catch (Exception)

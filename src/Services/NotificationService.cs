@@ -20,7 +20,7 @@ public class NotificationService : INotificationService
     {
         // The token is only read from preferences; null until something else stores it under
         // "FcmToken".
-        var token = Microsoft.Maui.Storage.Preferences.Default.Get<string?>("FcmToken", null);
+        var token = Preferences.Default.Get<string?>("FcmToken", null);
         return Task.FromResult(token);
     }
 
